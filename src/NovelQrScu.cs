@@ -262,9 +262,8 @@ namespace NovelDBImpl
                     {
                         m_scuConfig.m_stScp.wstrAET = pSCP.GetAttribute("AE_Title");
                         m_scuConfig.m_stScp.wstrIP = pSCP.GetAttribute("IP");
-                        // The value goes through a signed 16-bit parse, so ports above 32767 throw
-                        // instead of loading.
-                        m_scuConfig.m_stScp.usPort = (ushort)Convert.ToInt16(pSCP.GetAttribute("port"));
+                        // Parses as unsigned, accepting the full 0 to 65535 range.
+                        m_scuConfig.m_stScp.usPort = Convert.ToUInt16(pSCP.GetAttribute("port"));
                     }
                     else
                     {
@@ -278,8 +277,7 @@ namespace NovelDBImpl
                         {
                             m_scuConfig.m_stScu.wstrAET = pSCU.GetAttribute("AE_Title");
                             m_scuConfig.m_stScu.wstrIP = pSCU.GetAttribute("IP");
-                            // Unlike the SCP port, this parses as unsigned, accepting the full 0
-                            // to 65535 range.
+                            // Parses as unsigned, like the SCP port.
                             m_scuConfig.m_stScu.usPort = Convert.ToUInt16(pSCU.GetAttribute("port"));
                         }
                         else
