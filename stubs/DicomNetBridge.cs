@@ -221,12 +221,13 @@ namespace CSharpDicomNetDllBridgeNameSpace
                 m_pEvent.OnQueryRetrieveSCUEvent(EVENT_STATUS.WARNING, EVENT_INFO_QRSCU.C_MOVE_RESULT, pRsp);
                 return -1;
             }
-            if (strFinal == null || !strFinal.StartsWith("0x0000"))
+            bool bSuccess = strFinal != null && strFinal.StartsWith("0x0000");
+            if (!bSuccess)
             {
                 m_strLastError = errorText(strLog, strFinal);
             }
 
-            return report(strFinal != null && strFinal.StartsWith("0x0000"), EVENT_INFO_QRSCU.C_MOVE_SUCCESSFUL, pRsp);
+            return report(bSuccess, EVENT_INFO_QRSCU.C_MOVE_SUCCESSFUL, pRsp);
         }
 
         /// <summary>
