@@ -99,8 +99,8 @@ namespace NovelDBImpl
         }
 
         /// <summary>
-        /// Returns the shared member list itself, so a later call clears the list a caller may
-        /// still hold.
+        /// Returns a copy of the member list, so a later call or a late reply leaves the list a
+        /// caller holds as it was.
         /// </summary>
         public List<SearchStudysRSP> SearchStudys(SearchStudysRQ request, ref string msg)
         {
@@ -130,13 +130,13 @@ namespace NovelDBImpl
             msg = m_strMsg;
             // When not initialised m_listStudyRsp is null, so the caller gets null rather than an
             // empty list.
-            rsp = m_listStudyRsp;
+            rsp = m_listStudyRsp?.ToList();
 
             return rsp;
         }
 
         /// <summary>
-        /// Same flow as SearchStudys with a 3 second wait; the same null and sharing rules apply.
+        /// Same flow as SearchStudys with a 3 second wait; the same null and copy rules apply.
         /// </summary>
         public List<SearchSeriesRSP> SearchSeries(SearchSeriesRQ request, ref string msg)
         {
@@ -160,7 +160,7 @@ namespace NovelDBImpl
             }
 
             msg = m_strMsg;
-            rsp = m_listSeriesRsp;
+            rsp = m_listSeriesRsp?.ToList();
 
             return rsp;
         }
@@ -191,7 +191,7 @@ namespace NovelDBImpl
             }
 
             msg = m_strMsg;
-            rsp = m_listImagesRsp;
+            rsp = m_listImagesRsp?.ToList();
 
             return rsp;
         }
@@ -490,8 +490,9 @@ namespace NovelDBImpl
                 series.SeriesUID = pRsp.vecQuerySeries_RSP[i].wstrSeriesInstanceUID;
                 series.Modality = pRsp.vecQuerySeries_RSP[i].wstrModality;
                 series.SeriesDescription = "";
-                // int.Parse throws on an empty or non-numeric count coming back from the archive.
-                series.ImageCount = int.Parse(pRsp.vecQuerySeries_RSP[i].wstrNumberOfSeriesRelatedInstances);
+                // The count is optional in a reply: an empty, missing or non-numeric one gives 0.
+                int.TryParse(pRsp.vecQuerySeries_RSP[i].wstrNumberOfSeriesRelatedInstances, out int iImageCount);
+                series.ImageCount = iImageCount;
 
                 m_listSeriesRsp.Add(series);
             }

@@ -1,3 +1,4 @@
+using CSharpDicomNetDllBridgeNameSpace;
 using NovelDBDefine;
 using NovelDBImpl;
 using System;
@@ -71,6 +72,12 @@ namespace NovelDBImpl.Tests
 
             Assert.Equal(new[] { "2.25.1001 CT 2", "2.25.1002 CT 1" }, listSeries.Select(s =>
                 s.SeriesUID + " " + s.Modality + " " + s.ImageCount).OrderBy(s => s));
+
+            // A reply without its optional image count, as the bridge hands it on, still signals.
+            IQueryRetrieveRSP pRsp = new IQueryRetrieveRSP();
+            pRsp.vecQuerySeries_RSP.Add(new ISeriesLevelInfoModel { wstrSeriesInstanceUID = "2.25.9001" });
+            qrScu.OnQueryRetrieveSCUEvent(EVENT_STATUS.SUCCESS, EVENT_INFO_QRSCU.C_FIND_SERIES_SUCCESSFUL, pRsp);
+            Assert.True(NovelHelper.EventHandleHelper.Instance().WaitSingleEvents("SearchSeries", 0, true));
         }
 
         [Fact]
