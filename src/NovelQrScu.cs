@@ -207,7 +207,7 @@ namespace NovelDBImpl
 
             if (loadConfig(strConnection))
             {
-                m_qrSCU = CSharpDicomNetDllBridgeNameSpace.CQueryRetrieveSCUBuilder.Instance();
+                m_qrSCU = CQueryRetrieveSCUBuilder.Instance();
                 int iRet = m_qrSCU.registerEventHandle(this);
                 if (0 == iRet)
                 {
@@ -249,8 +249,7 @@ namespace NovelDBImpl
                 {
                     m_strConnection = strConnection;
 
-                    m_xmlRoot = CSharpNovelDataItemDllBridgeNameSpace.CDataItemBuilder.Instance(
-                        strConnection);
+                    m_xmlRoot = CDataItemBuilder.Instance(strConnection);
                 }
 
                 // 读取 SCU 配置参数
@@ -339,7 +338,7 @@ namespace NovelDBImpl
 
         int doQueryStudy(SearchStudysRQ request)
         {
-            CSharpDicomNetDllBridgeNameSpace.IStudyLevelStudyRootInfoModel pStudy = new IStudyLevelStudyRootInfoModel();
+            IStudyLevelStudyRootInfoModel pStudy = new IStudyLevelStudyRootInfoModel();
 
             if (!string.IsNullOrEmpty(request.PatientName))
             {
@@ -395,7 +394,7 @@ namespace NovelDBImpl
 
         int doQuerySeries(SearchSeriesRQ request)
         {
-            CSharpDicomNetDllBridgeNameSpace.ISeriesLevelInfoModel pSeries = new ISeriesLevelInfoModel();
+            ISeriesLevelInfoModel pSeries = new ISeriesLevelInfoModel();
             if (!string.IsNullOrEmpty(request.StudyUID))
             {
                 pSeries.wstrStudyInstanceUID = request.StudyUID;
