@@ -507,8 +507,7 @@ namespace NovelDBImpl
         }
 
         /// <summary>
-        /// For example 7 completed, 2 warnings, 1 failed and 5 remaining gives 10 handled of 15,
-        /// 66.7 percent.
+        /// For example 7 completed, 2 warnings, 1 failed and 5 remaining gives 10 handled of 15.
         /// </summary>
         string getRetrieveRspInfo(IQueryRetrieveRSP pRsp)
         {
@@ -516,8 +515,6 @@ namespace NovelDBImpl
 
             uint uInhandle = pRsp.pRetrieveRsp.uCompleted + pRsp.pRetrieveRsp.uWarning + pRsp.pRetrieveRsp.uFailed;
             uint uTotal = pRsp.pRetrieveRsp.uRemaining + uInhandle;
-            // The percentage is computed but not used in the message.
-            double dPercent = 100.0 - (pRsp.pRetrieveRsp.uRemaining * 100.0 / uTotal);
 
             // Reports only every tenth handled image and the last one; other calls return an empty
             // string that replaces the previous message.
