@@ -104,8 +104,6 @@ namespace NovelDBImpl
         /// </summary>
         public List<SearchStudysRSP> SearchStudys(SearchStudysRQ request, ref string msg)
         {
-            List<SearchStudysRSP> rsp = null;
-
             if (m_bState)
             {
                 // The list is cleared before the query, so results from an earlier call never mix
@@ -130,9 +128,7 @@ namespace NovelDBImpl
             msg = m_strMsg;
             // When not initialised m_listStudyRsp is null, so the caller gets null rather than an
             // empty list.
-            rsp = m_listStudyRsp?.ToList();
-
-            return rsp;
+            return m_listStudyRsp?.ToList();
         }
 
         /// <summary>
@@ -140,8 +136,6 @@ namespace NovelDBImpl
         /// </summary>
         public List<SearchSeriesRSP> SearchSeries(SearchSeriesRQ request, ref string msg)
         {
-            List<SearchSeriesRSP> rsp = null;
-
             if (m_bState)
             {
                 m_listSeriesRsp.Clear();
@@ -160,9 +154,7 @@ namespace NovelDBImpl
             }
 
             msg = m_strMsg;
-            rsp = m_listSeriesRsp?.ToList();
-
-            return rsp;
+            return m_listSeriesRsp?.ToList();
         }
 
         /// <summary>
@@ -171,8 +163,6 @@ namespace NovelDBImpl
         /// </summary>
         public List<GetImagesInfoRSP> GetImagesInfo(GetImagesInfoRQ request, ref string msg)
         {
-            List<GetImagesInfoRSP> rsp = null;
-
             if (m_bState)
             {
                 m_listImagesRsp.Clear();
@@ -191,9 +181,7 @@ namespace NovelDBImpl
             }
 
             msg = m_strMsg;
-            rsp = m_listImagesRsp?.ToList();
-
-            return rsp;
+            return m_listImagesRsp?.ToList();
         }
 
         /// <summary>
