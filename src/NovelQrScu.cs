@@ -275,11 +275,11 @@ namespace NovelDBImpl
 
                     if (bRet)
                     {
-                        IDataItem pStoreSCU = m_xmlRoot.GetSubItem("StoreSCPCfgPath");
+                        IDataItem pStoreSCPCfg = m_xmlRoot.GetSubItem("StoreSCPCfgPath");
 
-                        if (pStoreSCU != null)
+                        if (pStoreSCPCfg != null)
                         {
-                            m_scuConfig.m_strStoreSCPConfig = pStoreSCU.GetAttribute("Path");
+                            m_scuConfig.m_strStoreSCPConfig = pStoreSCPCfg.GetAttribute("Path");
                         }
                         else
                         {
@@ -501,12 +501,12 @@ namespace NovelDBImpl
         {
             string strMsg = "";
 
-            uint uInhandle = pRsp.pRetrieveRsp.uCompleted + pRsp.pRetrieveRsp.uWarning + pRsp.pRetrieveRsp.uFailed;
-            uint uTotal = pRsp.pRetrieveRsp.uRemaining + uInhandle;
+            uint uHandled = pRsp.pRetrieveRsp.uCompleted + pRsp.pRetrieveRsp.uWarning + pRsp.pRetrieveRsp.uFailed;
+            uint uTotal = pRsp.pRetrieveRsp.uRemaining + uHandled;
 
             // Reports only every tenth handled image and the last one; other calls return an empty
             // string that replaces the previous message.
-            if((0 == uInhandle % 10) || (uInhandle == uTotal))
+            if((0 == uHandled % 10) || (uHandled == uTotal))
             {
                 strMsg = string.Format("成功：{0}； 剩余：{1}；警告：{2}；失败：{3}。", pRsp.pRetrieveRsp.uCompleted,
                      pRsp.pRetrieveRsp.uRemaining, pRsp.pRetrieveRsp.uWarning, pRsp.pRetrieveRsp.uFailed);
